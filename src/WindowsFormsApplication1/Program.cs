@@ -1,0 +1,21 @@
+using System;
+using System.Windows.Forms;
+
+namespace WindowsFormsApplication1
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            // Runs with the non-primary screen, if there is one, through the parameterless
+            // constructor.
+            Application.Run(new Form1());
+        }
+    }
+}
