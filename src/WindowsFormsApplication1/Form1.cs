@@ -546,9 +546,9 @@ namespace WindowsFormsApplication1
 
                                 if (Guesses == -1)
                                 {
-                                    // Setting r to MaxZoom ends the zoom loop; with MaxZoom at -1
-                                    // the loop also ends because r becomes negative.
-                                    r = MaxZoom;
+                                    // Setting r to -2 ends the zoom loop, whatever MaxZoom is,
+                                    // because r++ leaves it negative.
+                                    r = -2;
                                     break;
                                 }
                             }

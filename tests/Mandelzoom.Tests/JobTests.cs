@@ -85,6 +85,17 @@ namespace Mandelzoom.Tests
         }
 
         [Fact]
+        public void KeyRStartsOverFromInfiniteZoom()
+        {
+            using (var run = new Run("1000", "-1", "300", "100000", "30", "10", "1"))
+            {
+                int step = run.WaitFor("...done");
+                Tool("xdotool", "key r");
+                Assert.Equal(step + 3, run.WaitFor(run.FullView, step));
+            }
+        }
+
+        [Fact]
         public void KeyZZoomsPastMaxZoom()
         {
             using (var run = new Run("1000", "2", "300", "100000", "30", "10", "1"))
