@@ -126,11 +126,11 @@ namespace WindowsFormsApplication1
                     break;
                 case 'i':
                     // Throws if no full frame has been drawn yet, since LastImage is still null.
-                    LastImage.Save(
+                    LastImage.Save(Path.Combine(
                         Environment.GetFolderPath(
                         Environment.SpecialFolder.CommonApplicationData
-                        ) + "\\mandelbrot " +
-                        DateTime.Now.ToString("yyyyMMddHHmmss") + ".png");
+                        ), "mandelbrot " +
+                        DateTime.Now.ToString("yyyyMMddHHmmss") + ".png"));
                     break;
                 default:
                     if (AllowMouse)

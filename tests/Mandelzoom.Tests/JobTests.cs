@@ -107,6 +107,29 @@ namespace Mandelzoom.Tests
         }
 
         [Fact]
+        public void KeyISavesTheFrame()
+        {
+            using (var run = new Run("1000", "1", "300", "100000", "30", "10", "1"))
+            {
+                run.WaitFor("Frame complete");
+                string[] before = Directory.GetFiles(Data, "mandelbrot *.png");
+                Tool("xdotool", "key i");
+                Thread.Sleep(1000);
+                string file = Directory.GetFiles(Data, "mandelbrot *.png").Except(before).Single();
+                try
+                {
+                    Assert.Matches(@"^mandelbrot \d{14}\.png$", Path.GetFileName(file));
+                    using (var image = new Bitmap(file))
+                        Assert.Equal(ScreenSize(), image.Size);
+                }
+                finally
+                {
+                    File.Delete(file);
+                }
+            }
+        }
+
+        [Fact]
         public void KeyClickAndMouseMovesClose()
         {
             string[][] closes = { new[] { "key q", "Keypress exit." }, new[] { "click 1", "Click exit." } };
