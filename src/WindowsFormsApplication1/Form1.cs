@@ -465,11 +465,11 @@ namespace WindowsFormsApplication1
                         // even rows reuse alternate pixels of the previous frame, odd rows are computed in full
                         for (ti = 0; ti < Height; ti += 2)
                         {
-                            aR = L;
+                            aR = L + W;
 
                             // Even pixels of even rows are copied from the previous frame, where
-                            // they land exactly on the old grid, and only odd pixels are computed;
-                            // the step adds two new pixel widths per pair.
+                            // they land exactly on the old grid, and only odd pixels are computed,
+                            // so aR starts one pixel in and steps two new pixel widths per pair.
                             for (tj = 0; tj < Width; tj += 2, ix++, aR += (W + W))
                             {
                                 Z = aI;

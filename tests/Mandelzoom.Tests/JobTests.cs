@@ -77,8 +77,21 @@ namespace Mandelzoom.Tests
 
                 Size screen = ScreenSize();
                 double w = 4.0 / (screen.Height - 1);
-                run.WaitFor("Frame starting @ " + (-2.0 * screen.Width / screen.Height + 100 * w) +
+                int zoom = run.WaitFor("Frame starting @ " + (-2.0 * screen.Width / screen.Height + 100 * w) +
                     ", " + (-2.0 + 50 * w));
+                run.WaitFor("Frame complete", zoom);
+                using (Bitmap shot = Shot())
+                {
+                    // Odd pixels of even rows are computed between the ones kept from the last
+                    // frame, so they differ from their left neighbour about as often as in the
+                    // odd rows, which are computed in full.
+                    int[] differ = new int[2];
+                    for (int y = 0; y < screen.Height; y++)
+                        for (int x = 1; x < screen.Width; x += 2)
+                            if (shot.GetPixel(x, y).ToArgb() != shot.GetPixel(x - 1, y).ToArgb())
+                                differ[y % 2]++;
+                    Assert.True(differ[0] * 2 > differ[1]);
+                }
                 Tool("xdotool", "key q");
                 Assert.False(run.Exits());
             }
