@@ -16,7 +16,7 @@ namespace WindowsFormsApplication1
         /// </summary>
         private Thread Processor;
         /// <summary>
-        /// Rows of Width*3 bytes in blue, green, red order, the layout Format24bppRgb expects;
+        /// Rows of Width*3 bytes in blue, green, red order, Format24bppRgb without row padding;
         /// written by the worker thread and read by SetImage on the UI thread.
         /// </summary>
         private byte[] Buffer;
@@ -591,10 +591,10 @@ namespace WindowsFormsApplication1
                 B.LockBits(new Rectangle(0, 0, Width, Height),
                 System.Drawing.Imaging.ImageLockMode.WriteOnly,
                 System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-            // Overwrites any row padding GDI+ chose, so the copy treats Buffer as tightly packed
-            // rows of Width*3 bytes.
-            BD.Stride = Width * 3;
-            Marshal.Copy(Buffer, 0, BD.Scan0, BD.Stride * Height);
+            // Buffer holds tightly packed rows of Width*3 bytes; the bitmap's rows are BD.Stride
+            // bytes apart, padded as GDI+ chose.
+            for (int i = 0; i < Height; i++)
+                Marshal.Copy(Buffer, i * Width * 3, BD.Scan0 + i * BD.Stride, Width * 3);
             B.UnlockBits(BD);
 
             BackgroundImage =
@@ -615,16 +615,16 @@ namespace WindowsFormsApplication1
                 B.LockBits(new Rectangle(0, 0, W, H),
                 System.Drawing.Imaging.ImageLockMode.WriteOnly,
                 System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-            BD.Stride = W * 3;
-            Buffer2 = new byte[W * H * 3];
+            // Rows are BD.Stride bytes apart, padded as GDI+ chose.
+            Buffer2 = new byte[BD.Stride * H];
             int ti;
             int tj = 0;
-            ti = -1;
             for (int i = 0; i < H; i++)
             {
                 // Byte index just before the first pixel of the source row, matching the
                 // pre-increment below.
                 tj = (Width * (i + T) + L) * 3 - 1;
+                ti = BD.Stride * i - 1;
                 for (int k = 0; k < W; k++)
                 {
                     Buffer2[++ti] = Buffer[++tj];
