@@ -597,9 +597,13 @@ namespace WindowsFormsApplication1
                 Marshal.Copy(Buffer, i * Width * 3, BD.Scan0 + i * BD.Stride, Width * 3);
             B.UnlockBits(BD);
 
+            Image OldBackground = BackgroundImage, OldLast = LastImage;
             BackgroundImage =
                 LastImage =
                 B;
+            // Neither replaced bitmap is shown or saved any more.
+            if (OldBackground != null) OldBackground.Dispose();
+            if (OldLast != null && OldLast != OldBackground) OldLast.Dispose();
         }
 
         public delegate void dSetImage2(int T, int L, int W, int H);
@@ -636,7 +640,10 @@ namespace WindowsFormsApplication1
             Marshal.Copy(Buffer2, 0, BD.Scan0, BD.Stride * H);
             B.UnlockBits(BD);
 
+            Image Old = BackgroundImage;
             BackgroundImage = B;
+            // LastImage stays for key i; a replaced crop is no longer used.
+            if (Old != null && Old != LastImage) Old.Dispose();
         }
 
         private void Form1_MouseClick(object sender, MouseEventArgs e)
