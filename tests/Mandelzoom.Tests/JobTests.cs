@@ -157,10 +157,10 @@ namespace Mandelzoom.Tests
             using (var run = new Run("1000", "1", "300", "100000", "30", "10", "1"))
             {
                 for (int i = 1; i <= 4; i++)
-                    Tool("xdotool", "mousemove " + (300 + 10 * i) + " 300");
+                    MoveTo(300 + 10 * i);
                 Assert.False(run.Exits());
                 for (int i = 5; i <= 14; i++)
-                    Tool("xdotool", "mousemove " + (300 + 10 * i) + " 300");
+                    MoveTo(300 + 10 * i);
                 run.WaitFor("Mouse exit.");
                 Assert.True(run.Exits());
             }
@@ -174,6 +174,14 @@ namespace Mandelzoom.Tests
                 int again = run.WaitFor(run.FullView, run.Start + 1);
                 Assert.Equal(0, run.Count("...done", again));
             }
+        }
+
+        static void MoveTo(int x)
+        {
+            Tool("xdotool", "mousemove " + x + " 300");
+            // Mono merges motion events that queue up while the form is busy, so each move is
+            // given time to arrive as one of its own.
+            Thread.Sleep(200);
         }
 
         static Size ScreenSize()
