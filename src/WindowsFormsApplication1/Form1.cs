@@ -316,8 +316,8 @@ namespace WindowsFormsApplication1
                 int py, px; // row counters
                 int i, j;
                 int mi, mj; // mirror counters
-                double Ra, Rs, Is;
-                double Z = 0, I = 0, I2;
+                double zI2, zR2, zAbs2;
+                double zI = 0, zR = 0, zRzI2;
                 double aI = T, aR = L;
                 int r;
                 double ScreenProgress;
@@ -342,25 +342,25 @@ namespace WindowsFormsApplication1
                     mj -= (Width * 6);
                     for (px = 0; px < Width; px++)
                     {
-                        Z = aI;
-                        I = aR;
+                        zI = aI;
+                        zR = aR;
 
                         iter[ix] = 0;
                         for (;;)
                         {
-                            Ra = Z * Z;
-                            Rs = I * I;
-                            Is = Ra + Rs;
+                            zI2 = zI * zI;
+                            zR2 = zR * zR;
+                            zAbs2 = zI2 + zR2;
 
                             // Pixels escape once the squared magnitude reaches RadiusSquared; a
                             // larger radius smooths the bands but costs iterations.
-                            if (Is >= RadiusSquared)
+                            if (zAbs2 >= RadiusSquared)
                                 break;
 
 
-                            I2 = I * Z * 2;
-                            I = Rs - Ra + aR;
-                            Z = I2 + aI;
+                            zRzI2 = zR * zI * 2;
+                            zR = zR2 - zI2 + aR;
+                            zI = zRzI2 + aI;
 
                             if (++iter[ix] >= Limit)
                                 break;
@@ -472,21 +472,21 @@ namespace WindowsFormsApplication1
                             // so aR starts one pixel in and steps two new pixel widths per pair.
                             for (tj = 0; tj < Width; tj += 2, ix++, aR += (W + W))
                             {
-                                Z = aI;
-                                I = aR;
+                                zI = aI;
+                                zR = aR;
                                 iter[ix] = copy[++j];
                                 iter[++ix] = 0;
                                 for (;;)
                                 {
-                                    Ra = Z * Z;
-                                    Rs = I * I;
-                                    Is = Ra + Rs;
-                                    if (Is >= RadiusSquared)
+                                    zI2 = zI * zI;
+                                    zR2 = zR * zR;
+                                    zAbs2 = zI2 + zR2;
+                                    if (zAbs2 >= RadiusSquared)
                                         break;
 
-                                    I2 = I * Z * 2;
-                                    I = Rs - Ra + aR;
-                                    Z = I2 + aI;
+                                    zRzI2 = zR * zI * 2;
+                                    zR = zR2 - zI2 + aR;
+                                    zI = zRzI2 + aI;
 
                                     if (++iter[ix] >= Limit)
                                         break;
@@ -500,20 +500,20 @@ namespace WindowsFormsApplication1
 
                             for (tj = 0; tj < Width; aR += W, ix++, tj++)
                             {
-                                Z = aI;
-                                I = aR;
+                                zI = aI;
+                                zR = aR;
                                 iter[ix] = 0;
                                 for (;;)
                                 {
-                                    Ra = Z * Z;
-                                    Rs = I * I;
-                                    Is = Ra + Rs;
-                                    if (Is >= RadiusSquared)
+                                    zI2 = zI * zI;
+                                    zR2 = zR * zR;
+                                    zAbs2 = zI2 + zR2;
+                                    if (zAbs2 >= RadiusSquared)
                                         break;
 
-                                    I2 = I * Z * 2;
-                                    I = Rs - Ra + aR;
-                                    Z = I2 + aI;
+                                    zRzI2 = zR * zI * 2;
+                                    zR = zR2 - zI2 + aR;
+                                    zI = zRzI2 + aI;
 
                                     if (++iter[ix] >= Limit)
                                         break;
