@@ -423,7 +423,7 @@ namespace WindowsFormsApplication1
                                 // after too many failures, give up and restart
                                 if (++Guesses > 100)
                                 {
-                                    this.Invoke(new US(UpdateStatus),
+                                    this.Invoke(new dUpdateStatus(UpdateStatus),
                                         "Couldn't find good area to zoom in to. Restarting.");
                                     break;
                                 }
@@ -431,7 +431,7 @@ namespace WindowsFormsApplication1
                         }
                         else
                         {
-                            this.Invoke(new US(UpdateStatus), 
+                            this.Invoke(new dUpdateStatus(UpdateStatus), 
                                 "Please select a location to zoom.");
 
                             while (Guesses == 0) Thread.Sleep(50);
@@ -539,7 +539,7 @@ namespace WindowsFormsApplication1
                                 {
                                     Trace.WriteLine(e.Message);
                                 }
-                                this.Invoke(new US(UpdateStatus), new Object[]
+                                this.Invoke(new dUpdateStatus(UpdateStatus), new Object[]
                                 {"Zoom factor = x" +
                                 Math.Pow(4, r - 1 + ScreenProgress).ToString("#,#") +
                                 " (step " + ((r + 1).ToString()) + ")"});
@@ -580,7 +580,7 @@ namespace WindowsFormsApplication1
             }
     }
 
-        public delegate void US (string msg);
+        public delegate void dUpdateStatus(string msg);
 
         public delegate void dSetImage();
 
