@@ -81,8 +81,7 @@ namespace WindowsFormsApplication1
             // and Height never change after this.
             Buffer = new byte[Width * Height * 3];
 
-            ThreadStart TS = new ThreadStart(this.Mandelloop);
-            Processor = new Thread(TS);
+            Processor = new Thread(this.Mandelloop);
             Processor.Priority = ThreadPriority.BelowNormal;
             Processor.IsBackground = true;
             Processor.Start();
